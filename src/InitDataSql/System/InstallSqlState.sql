@@ -1,0 +1,3 @@
+IF DB_ID(N'ASPState') IS NULL
+    CREATE DATABASE [ASPState]
+GO
