@@ -71,6 +71,9 @@ namespace Tests
             DraleDor.DraleDor installer = new DraleDor.DraleDor { Context = new InstallContext() };
             foreach (KeyValuePair<string, string> parameter in parameters)
                 installer.Context.Parameters[parameter.Key] = parameter.Value;
+            // The next site ID is one more than the highest numeric key; AppPools is passed over.
+            Directory.CreateDirectory(Path.Combine(metabase, "W3SVC", "AppPools"));
+            Directory.CreateDirectory(Path.Combine(metabase, "W3SVC", "7"));
             DateTime before = DateTime.Now;
             installer.Install(new Hashtable());
             DateTime after = DateTime.Now;
@@ -91,7 +94,7 @@ namespace Tests
             Assert.Contains(Enumerable.Range(0, (int)(after - before).TotalSeconds + 2),
                             s => DraleDor.DraleDor.Encrypto(before.AddSeconds(s).ToString()) == setupdate);
 
-            string siteKey = Path.Combine(metabase, "W3SVC", "1");
+            string siteKey = Path.Combine(metabase, "W3SVC", "8");
             string[] server = File.ReadAllLines(Path.Combine(siteKey, "properties"));
             Assert.Equal(new[] { "KeyType=IIsWebServer", "ServerComment=ElroNex", "ServerBindings=localhost:8080:elronex", "ServerState=2" }, server);
             string[] root = File.ReadAllLines(Path.Combine(siteKey, "Root", "properties"));
@@ -99,11 +102,12 @@ namespace Tests
             Assert.Contains("DefaultDoc=default.aspx", root);
             Assert.Contains("AppFriendlyName=ElroNex", root);
 
-            Assert.Equal("网站已经存在！请得新指定再重新安装。", installer.CreateWebSite("1", "Other", work, "other", "localhost", "8081"));
+            Assert.Equal("网站已经存在！请得新指定再重新安装。", installer.CreateWebSite("8", "Other", work, "other", "localhost", "8081"));
             Assert.Equal(server, File.ReadAllLines(Path.Combine(siteKey, "properties")));
-            Assert.Single(Directory.GetDirectories(Path.Combine(metabase, "W3SVC")));
+            Assert.Equal(3, Directory.GetDirectories(Path.Combine(metabase, "W3SVC")).Length);
 
-            installer.DeleteWebSiteByName("ElroNex");
+            // Sites are found by their comment without regard to case and surrounding spaces.
+            installer.DeleteWebSiteByName(" elronex ");
             Assert.False(Directory.Exists(siteKey));
         }
 
