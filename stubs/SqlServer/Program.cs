@@ -74,9 +74,6 @@ namespace SqlServer
                             Done(w, 0xFE, 0);
                         }));
                         break;
-                    case 0x06: // attention
-                        Send(Tokens(w => Done(w, 0xFD, 0x20)));
-                        break;
                 }
             }
         }
