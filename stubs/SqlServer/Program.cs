@@ -105,7 +105,7 @@ namespace SqlServer
                         e.Write(Encoding.Unicode.GetBytes(text));
                         BVarChar(e, "");
                         BVarChar(e, "");
-                        if (Modern) e.Write(1); else e.Write((ushort)1);
+                        e.Write(1); // line
                     });
                     Done(w, 0xFD, 2);
                 }));
@@ -149,29 +149,14 @@ namespace SqlServer
             {
                 string name = Encoding.Unicode.GetString(message, at + 1, message[at] * 2);
                 at += 1 + message[at] * 2 + 1; // name, status
-                if (message[at] != 0xE7) throw new NotSupportedException("parameter type " + message[at]);
-                int maxLength = BitConverter.ToUInt16(message, at + 1);
-                at += 1 + 2 + 5; // type, maximum length, collation
-                MemoryStream value = new MemoryStream();
-                if (maxLength == 0xFFFF)
-                {
-                    // PLP: total length, then chunks up to one of length 0
-                    bool isNull = BitConverter.ToUInt64(message, at) == ulong.MaxValue;
-                    at += 8;
-                    for (int chunk; !isNull && (chunk = BitConverter.ToInt32(message, at)) > 0; at += chunk)
-                    {
-                        value.Write(message, at += 4, chunk);
-                    }
-                    at += isNull ? 0 : 4;
-                }
-                else
-                {
-                    int length = BitConverter.ToUInt16(message, at);
-                    at += 2;
-                    if (length != 0xFFFF) value.Write(message, at, length);
-                    at += length == 0xFFFF ? 0 : length;
-                }
-                text.AppendLine().Append(name == "" ? "" : name + "=").Append(Encoding.Unicode.GetString(value.ToArray()));
+                // nvarchar up to 4000 characters: type, maximum length, collation, then the value's length
+                if (message[at] != 0xE7 || BitConverter.ToUInt16(message, at + 1) == 0xFFFF)
+                    throw new NotSupportedException("parameter type " + message[at]);
+                int length = BitConverter.ToUInt16(message, at + 8);
+                at += 1 + 2 + 5 + 2;
+                string value = length == 0xFFFF ? "NULL" : Encoding.Unicode.GetString(message, at, length);
+                at += length == 0xFFFF ? 0 : length;
+                text.AppendLine().Append(name == "" ? "" : name + "=").Append(value);
             }
             return text.ToString();
         }
@@ -184,12 +169,10 @@ namespace SqlServer
             }
         }
 
-        // TDS 7.2 and later put ALL_HEADERS before a batch or RPC, and have longer DONE and ERROR tokens.
-        private bool Modern => tdsVersion >= 0x72000000;
-
-        private int Headers(byte[] message)
+        // Both clients here speak TDS 7.4, which puts ALL_HEADERS before a batch or RPC.
+        private static int Headers(byte[] message)
         {
-            return Modern ? BitConverter.ToInt32(message, 0) : 0;
+            return BitConverter.ToInt32(message, 0);
         }
 
         private static string Field(byte[] login7, int at)
@@ -203,12 +186,12 @@ namespace SqlServer
             w.Write(Encoding.Unicode.GetBytes(text));
         }
 
-        private void Done(BinaryWriter w, byte token, ushort status)
+        private static void Done(BinaryWriter w, byte token, ushort status)
         {
             w.Write(token);
             w.Write(status);
             w.Write((ushort)0);
-            if (Modern) w.Write(0L); else w.Write(0);
+            w.Write(0L);
         }
 
         private static void Token(BinaryWriter w, byte token, Action<BinaryWriter> body)
