@@ -100,6 +100,9 @@ namespace Tests
             string[] root = File.ReadAllLines(Path.Combine(siteKey, "Root", "properties"));
             Assert.Contains("Path=" + site, root);
             Assert.Contains("DefaultDoc=default.aspx", root);
+            // Clients may neither write to the web root nor read its source.
+            Assert.Contains("AccessWrite=False", root);
+            Assert.Contains("AccessSource=False", root);
             Assert.Contains("AppFriendlyName=ElroNex", root);
 
             Assert.Equal("网站已经存在！请得新指定再重新安装。", installer.CreateWebSite("8", "Other", work, "other", "localhost", "8081"));
